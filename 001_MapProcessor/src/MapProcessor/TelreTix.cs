@@ -203,6 +203,8 @@ namespace City.Server
         ErrMapName = 6,
         /// <summary>服务器忙</summary>
         ErrServerBusy = 1,
+        /// <summary>未找到</summary>
+        NOT_FOUND_ERROR = 7,
     }
 
     //定义跟踪事件回调句柄
@@ -273,6 +275,78 @@ namespace City.Server
         public unsafe void BuildTraceAnalyCache()
         {
             _mapProcessorK9->BuildTraceAnalyCache();
+        }
+
+        /// <summary>
+        /// 装载地图数据
+        /// </summary>
+        [return: System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.U1)]
+        public unsafe bool LoadData(string mapNames)
+        {
+            return _mapProcessorK9->LoadData(mapNames) != 0;
+        }
+
+        public unsafe RequestK9 ParseRequest(string requestText)
+        {
+            CBaseSerialOper* serialOper = CBaseSerialOper.New();
+            if (_mapProcessorK9->ParseRequest(requestText, serialOper) == 0)
+            {
+                CBaseSerialOper.delete(serialOper);
+                throw new MapProcessorK9Exception("无法解析请求");
+            }
+            return new RequestK9(serialOper);
+        }
+
+        public unsafe byte[] ProcessRequest(RequestK9 request)
+        {
+            return _mapProcessorK9->ProcessRequest(request._serialOper);
+        }
+
+        public unsafe void CacheMap(string mapName, bool huanyuan, bool highQuality)
+        {
+            _cacheLock.AcquireWriterLock(-1);
+            try
+            {
+                if (_mapProcessorK9->CacheMap(mapName, huanyuan, highQuality) == 0)
+                    throw new MapProcessorK9Exception("缓存地图失败: " + mapName);
+            }
+            finally
+            {
+                _cacheLock.ReleaseWriterLock();
+            }
+        }
+
+        public unsafe void FreeCacheMap(string mapName)
+        {
+            _cacheLock.AcquireWriterLock(-1);
+            try
+            {
+                _mapProcessorK9->FreeCacheMap(mapName);
+            }
+            finally
+            {
+                _cacheLock.ReleaseWriterLock();
+            }
+        }
+
+        /// <summary>
+        /// 用缓存绘制地图, 画在 canvas 上 (为 null 时新建 width x height 的位图)
+        /// </summary>
+        public unsafe System.Drawing.Bitmap DrawMap(string mapName, double xmin, double xmax, double ymin, double ymax,
+            int width, int height, int dpi, int[] layerStates, System.Drawing.Bitmap canvas)
+        {
+            var bitmap = canvas ?? new System.Drawing.Bitmap(width, height, System.Drawing.Imaging.PixelFormat.Format32bppArgb);
+            _cacheLock.AcquireReaderLock(-1);
+            try
+            {
+                if (_mapProcessorK9->DrawMap(mapName, xmin, xmax, ymin, ymax, dpi, layerStates, bitmap) == 0)
+                    throw new MapProcessorK9Exception("绘制地图失败: " + mapName);
+                return bitmap;
+            }
+            finally
+            {
+                _cacheLock.ReleaseReaderLock();
+            }
         }
 
         public unsafe MapProcessorK9()

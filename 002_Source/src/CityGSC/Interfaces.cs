@@ -9,14 +9,20 @@ namespace City.Server
         Starting,
         Running,
         Stoping,
-        Stoped
+        Stoped,
+        Loaded = Starting,
+        Alive = Running, Alived = Running, Ready = Running,
+        Closing = Stoping,
+        Dead = Stoped, Stopped = Stoped, Closed = Stoped
     }
 
     public enum MapSessionType
     {
         Normal,
         Cache,
-        Risk
+        Risk,
+        Default = Normal, ScreenPrinter = Normal,
+        RenderOnly = Cache, CachedMapFileWorker = Cache
     }
 
     [Serializable]
@@ -50,6 +56,7 @@ namespace City.Server
         /// 未定义
         /// </summary>
         Undefined = 0x00,
+        None = Undefined,
         /// <summary>
         /// 关闭
         /// </summary>

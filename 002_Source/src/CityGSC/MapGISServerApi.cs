@@ -1,6 +1,3 @@
-using MapGIS.LMGIS;
-using MapGIS.GSPInternal;
-
 namespace City.Server
 {
     public enum CacheUpdateFrequency
@@ -8,6 +5,7 @@ namespace City.Server
         Normal,
         High,
         Low,
-        SuperHigh
+        SuperHigh,
+        Disable = Low, Daily = Normal, Hourly = High, QuarterHour = SuperHigh
     }
 }

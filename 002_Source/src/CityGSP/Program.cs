@@ -212,7 +212,7 @@ namespace City.Server
                     }
                     catch
                     {
-                        string cgsrPath = Path.Combine(Path.GetDirectoryName(Process.GetCurrentProcess().MainModule.FileName), "CityGSR.exe");
+                        string cgsrPath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "CityGSR.exe");
 
                         Process proc = Process.Start(cgsrPath, "/kill" + Process.GetCurrentProcess().Id);
                         proc.WaitForExit();
@@ -247,7 +247,7 @@ namespace City.Server
                     }
                     catch
                     {
-                        string cgsrPath = Path.Combine(Path.GetDirectoryName(Process.GetCurrentProcess().MainModule.FileName), "CityGSR.exe");
+                        string cgsrPath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "CityGSR.exe");
 
                         Process proc = Process.Start(cgsrPath, "/kill" + Process.GetCurrentProcess().Id);
                         proc.WaitForExit();

@@ -46,7 +46,7 @@ namespace City.Server
         /// </summary>
         public static string LogFolder
         {
-            get { return Path.Combine(Path.GetDirectoryName(System.Diagnostics.Process.GetCurrentProcess().MainModule.FileName), "CityGSR_Log"); }
+            get { return Path.Combine(System.AppDomain.CurrentDomain.BaseDirectory, "CityGSR_Log"); }
         }
 
         /// <summary>
@@ -86,6 +86,7 @@ namespace City.Server
         /// </summary>
         static LogManager()
         {
+            Directory.CreateDirectory(LogFolder);
             _dbPath = Path.Combine(LogFolder, "Log.db");
         }
 

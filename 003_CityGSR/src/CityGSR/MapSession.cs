@@ -288,7 +288,7 @@ namespace City.Server
       _state = MapSessionState.Starting;
       _continueRunning = true;
 
-      string programFile = Path.Combine(Path.GetDirectoryName(Process.GetCurrentProcess().MainModule.FileName), "citygsp.exe");
+      string programFile = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "citygsp.exe");
       ProcessStartInfo info = new ProcessStartInfo(programFile);
       info.WorkingDirectory = Path.GetDirectoryName(programFile);
       info.Arguments = "sessionId:" + _id;

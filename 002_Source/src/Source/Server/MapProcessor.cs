@@ -5,8 +5,6 @@ using System.Runtime.InteropServices;
 using System.Text;
 using System.Threading;
 using System.Xml.Serialization;
-using City.GIS.Server;
-using City.FUNC.Server;
 using System.Drawing;
 using System.Diagnostics;
 using System.Drawing.Imaging;
@@ -111,7 +109,7 @@ namespace City.Server
 
 		void processorK9_Trace(string text, TraceTypeK9 type)
 		{
-			this.tracer.Trace(type, text);
+			this.tracer.Trace((TraceType)type, text);
 		}
 
 		public void Run()

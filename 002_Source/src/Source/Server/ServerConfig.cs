@@ -22,7 +22,7 @@ namespace City.Server
 		{
 			if (String.IsNullOrEmpty(xmlPath))
 			{
-				xmlPath = Path.Combine(Path.GetDirectoryName(System.Diagnostics.Process.GetCurrentProcess().MainModule.FileName), "CityGSR.config");
+				xmlPath = Path.Combine(System.AppDomain.CurrentDomain.BaseDirectory, "CityGSR.config");
 			}
 			using (var fs = new FileStream(xmlPath, FileMode.Create))
 			{
@@ -33,7 +33,7 @@ namespace City.Server
 				}
 			}
 
-			var deployPath = Path.Combine(Path.GetDirectoryName(System.Diagnostics.Process.GetCurrentProcess().MainModule.FileName), @"..\conf\Deploy-Map.xml");
+			var deployPath = Path.Combine(System.AppDomain.CurrentDomain.BaseDirectory, @"..\conf\Deploy-Map.xml");
 			var doc = new XmlDocument();
 			var xmlRoot = doc.CreateElement("Deploy-Map");
 			foreach (var domainConfig in this.DomainConfigs)
@@ -75,7 +75,7 @@ namespace City.Server
 		{
 			if (String.IsNullOrEmpty(xmlPath))
 			{
-				xmlPath = Path.Combine(Path.GetDirectoryName(System.Diagnostics.Process.GetCurrentProcess().MainModule.FileName), "CityGSR.config");
+				xmlPath = Path.Combine(System.AppDomain.CurrentDomain.BaseDirectory, "CityGSR.config");
 			}
 			ServerConfig serverConfig;
 			if (!File.Exists(xmlPath))
@@ -91,7 +91,7 @@ namespace City.Server
 				}
 			}
 
-			var deployPath = Path.Combine(Path.GetDirectoryName(System.Diagnostics.Process.GetCurrentProcess().MainModule.FileName), @"..\conf\Deploy-Map.xml");
+			var deployPath = Path.Combine(System.AppDomain.CurrentDomain.BaseDirectory, @"..\conf\Deploy-Map.xml");
 			if (!File.Exists(deployPath))
 			{
 				return serverConfig;

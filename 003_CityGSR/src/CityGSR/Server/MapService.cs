@@ -1,4 +1,3 @@
-using City.Tracing;
 using System;
 using System.Diagnostics;
 using System.Runtime.Remoting.Channels.Tcp;

@@ -37,7 +37,7 @@ namespace City.Server
             {
                 MapServerHost.Tracer.Warn("存储服务未安装, 尝试自动安装...");
 
-                string fileName = System.IO.Path.GetDirectoryName(System.Diagnostics.Process.GetCurrentProcess().MainModule.FileName);
+                string fileName = System.AppDomain.CurrentDomain.BaseDirectory;
                 fileName = System.IO.Path.Combine(fileName, "DS_Service.exe");
 
                 if (!System.IO.File.Exists(fileName))

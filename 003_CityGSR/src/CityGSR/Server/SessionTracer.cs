@@ -1,4 +1,3 @@
-using City.Tracing;
 using System;
 
 namespace City.Server

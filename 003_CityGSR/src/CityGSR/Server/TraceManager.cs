@@ -1,4 +1,3 @@
-using City.Tracing;
 using System.Collections.Concurrent;
 using System.IO;
 
@@ -8,7 +7,7 @@ namespace City.Server
     {
         static TraceManager()
         {
-            logFolder = Path.GetDirectoryName(System.Diagnostics.Process.GetCurrentProcess().MainModule.FileName);
+            logFolder = System.AppDomain.CurrentDomain.BaseDirectory;
             logFolder = Path.Combine(logFolder, "CityGSR_Log");
 
             EventLevelFlag = TraceType.Debug;

@@ -1,4 +1,3 @@
-using City.Data;
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;

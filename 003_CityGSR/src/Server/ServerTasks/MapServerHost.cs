@@ -3,9 +3,6 @@ using System.Threading;
 using System.Linq;
 using System.Collections.Generic;
 using System.Data;
-using City.Core.GP;
-using City.Core;
-using City.GP;
 using System.Collections.Concurrent;
 
 namespace City.Server

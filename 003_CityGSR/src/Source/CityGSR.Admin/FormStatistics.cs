@@ -390,8 +390,6 @@ namespace CityGSR
             this.请求码DataGridViewTextBoxColumn1,
             this.请求次数DataGridViewTextBoxColumn1,
             this.异常次数DataGridViewTextBoxColumn});
-            this.dataGridViewExceptionRequestCodes.DataMember = "ExceptionRequests";
-            this.dataGridViewExceptionRequestCodes.DataSource = this.dataSetExceptions;
             this.dataGridViewExceptionRequestCodes.Dock = System.Windows.Forms.DockStyle.Fill;
             this.dataGridViewExceptionRequestCodes.Location = new System.Drawing.Point(3, 3);
             this.dataGridViewExceptionRequestCodes.MultiSelect = false;
@@ -490,8 +488,6 @@ namespace CityGSR
             this.请求时间DataGridViewTextBoxColumn,
             this.返回值DataGridViewTextBoxColumn,
             this.信息DataGridViewTextBoxColumn});
-            this.dataGridViewExceptionRecords.DataMember = "ExceptionRecords";
-            this.dataGridViewExceptionRecords.DataSource = this.dataSetExceptions;
             this.dataGridViewExceptionRecords.Dock = System.Windows.Forms.DockStyle.Fill;
             this.dataGridViewExceptionRecords.Location = new System.Drawing.Point(3, 3);
             this.dataGridViewExceptionRecords.Name = "dataGridViewExceptionRecords";
@@ -575,6 +571,10 @@ namespace CityGSR
             ((System.ComponentModel.ISupportInitialize)(this.dataTableExceptionRequests)).EndInit();
             ((System.ComponentModel.ISupportInitialize)(this.dataTableExceptionRecords)).EndInit();
             ((System.ComponentModel.ISupportInitialize)(this.dataGridViewExceptionRecords)).EndInit();
+            this.dataGridViewExceptionRequestCodes.DataMember = "ExceptionRequests";
+            this.dataGridViewExceptionRequestCodes.DataSource = this.dataSetExceptions;
+            this.dataGridViewExceptionRecords.DataMember = "ExceptionRecords";
+            this.dataGridViewExceptionRecords.DataSource = this.dataSetExceptions;
             this.ResumeLayout(false);
             this.PerformLayout();
         }
