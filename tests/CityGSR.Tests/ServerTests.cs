@@ -77,7 +77,12 @@ namespace CityGSR.Tests
             {
                 command.CommandText = "SELECT 请求数据 || '|' || 请求指令 || '|' || 返回结果 FROM MAIN";
                 using (SQLiteDataReader reader = command.ExecuteReader())
-                    return Enumerable.Range(0, int.MaxValue).TakeWhile(i => reader.Read()).Select(i => reader.GetString(0)).ToArray();
+                {
+                    var rows = new System.Collections.Generic.List<string>();
+                    while (reader.Read())
+                        rows.Add(reader.GetString(0));
+                    return rows.ToArray();
+                }
             }
         }
 

@@ -44,8 +44,9 @@ namespace City.Server
         {
             if (_listener != null)
             {
-                _listener.Stop();
+                var listener = _listener;
                 _listener = null;
+                listener.Stop();
             }
         }
 
