@@ -81,8 +81,8 @@ namespace CityGSR.Tests
             Assert.Contains("<Disabled>true</Disabled>", File.ReadAllText(configPath));
             var loaded = ServerConfig.Load(configPath).DomainConfigs;
             Assert.Equal(
-                new[] { "供水|/maps/gs.xml|ds1,ds2|db1,db2|u1,u2|p1,p2|True|1|False|True", "排水|/maps/ps2.xml|MapGISLocal|PS|sa|pwd|False|0|True|False" },
-                loaded.Select(c => string.Join("|", c.Name, c.MapPath, c.DataSource, c.Database, c.UserName, c.Password, c.EnableCache, (int)c.CacheUpdateFrequency, c.Huanyuan, c.HighQuality)));
+                new[] { "供水|/maps/gs.xml|ds1,ds2|db1,db2|u1,u2|p1,p2|True|1|False|True|False", "排水|/maps/ps2.xml|MapGISLocal|PS|sa|pwd|False|0|True|False|True" },
+                loaded.Select(c => string.Join("|", c.Name, c.MapPath, c.DataSource, c.Database, c.UserName, c.Password, c.EnableCache, (int)c.CacheUpdateFrequency, c.Huanyuan, c.HighQuality, c.Disabled)));
         }
 
         [Fact]

@@ -96,6 +96,7 @@ namespace City.Server
 			{
 				return serverConfig;
 			}
+			var disabledNames = serverConfig.DomainConfigs.FindAll(c => c.Disabled).ConvertAll(c => c.Name);
 			serverConfig.DomainConfigs.Clear();
 			try
 			{
@@ -119,6 +120,7 @@ namespace City.Server
 						var domainConfig = new DomainConfig();
 						domainConfig.MapPath = xmlMapPath.InnerText;
 						domainConfig.Name = xmlName.InnerText;
+						domainConfig.Disabled = disabledNames.Contains(domainConfig.Name);
 
 						var useCache = false;
 						if (xmlCache != null)
