@@ -14,7 +14,7 @@ namespace CityGSR
         private readonly string[] _args;
         private readonly MapService _service = new MapService();
         private IMapServerHost _serverHost;
-        private ITraceWatcher _watcher;
+        private TraceWatcher _watcher;
 
         /// <summary>
         /// 请求模拟器。
@@ -37,23 +37,19 @@ namespace CityGSR
 
         private void FormMain_Load(object sender, EventArgs e)
         {
-            // 服务与控制台不能同时运行: 在本进程中启动服务器
-            _service.Start(_args);
-
-            _serverHost = MapServerHost.Instance;
-            if (_serverHost == null)
-            {
-                return;
-            }
-
             TraceRender render = new TraceRender();
             render.TraceHandler += render_TraceHandler;
             render.TestAliveHandler += render_TestAliveHandler;
 
-            _watcher = _serverHost.AllocWatcher();
+            // 先登记监视, 以显示启动过程的跟踪信息
+            _watcher = TraceWatcherManager.Alloc();
             _watcher.Render = render;
             _watcher.ProcessID = Process.GetCurrentProcess().Id;
-            _serverHost.AddWatcher(_watcher);
+            TraceWatcherManager.Add(_watcher);
+
+            // 服务与控制台不能同时运行: 在本进程中启动服务器
+            _service.Start(_args);
+            _serverHost = MapServerHost.Instance;
         }
 
         private void render_TestAliveHandler(object state)
@@ -111,7 +107,7 @@ namespace CityGSR
         {
             if (_watcher != null)
             {
-                _serverHost.RemoveWatcher(_watcher);
+                TraceWatcherManager.Remove(_watcher);
                 _watcher = null;
             }
         }

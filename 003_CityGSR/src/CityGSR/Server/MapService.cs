@@ -30,6 +30,8 @@ namespace City.Server
 				MapRemotingClient.Start("localhost");
 
 				MapRemotingClient.GetServerHost("localhost", "");
+				if (MapServerHost.Instance.HasMapGISLocal)
+					DataStoreServiceController.EnsureRunning();
 				MapServerHost.Instance.Start(nodelay);
 
 			}
