@@ -17,10 +17,7 @@ namespace City.Server
 
         public static ServiceController[] GetServices()
         {
-            lock (Services)
-            {
-                return Services.ToArray();
-            }
+            return Services.ToArray();
         }
 
         public void Start()

@@ -29,12 +29,11 @@ namespace CityGSR.Tests
         [Fact]
         public void Console_ShowsServerTraceThroughWatcher()
         {
-            ProgramFixture.WaitUntil(() => program.Ui(() =>
-                ProgramFixture.Find<ListView>(program.FormMain, "listViewTrace").Items.Cast<ListViewItem>()
-                    .Any(item => item.SubItems[3].Text == "所有服务已启动完毕")), "the trace in FormMain");
+            Func<string[]> messages = () => program.Ui(() => ProgramFixture.Find<ListView>(program.FormMain, "listViewTrace").Items.Cast<ListViewItem>()
+                .Select(item => item.SubItems[3].Text).ToArray());
+            ProgramFixture.WaitUntil(() => messages().Contains("所有服务已启动完毕"), "the trace in FormMain");
             // 数据源 MapGISLocal: 启动时检查存储服务, 找不到 DS_Service.exe 也继续启动会话
-            Assert.Contains("存储服务 DS_Service.exe 不存在", program.Ui(() => ProgramFixture.Find<ListView>(program.FormMain, "listViewTrace").Items.Cast<ListViewItem>()
-                .Select(item => item.SubItems[3].Text).ToArray()));
+            Assert.Contains("存储服务 DS_Service.exe 不存在", messages());
         }
 
         [Fact]
