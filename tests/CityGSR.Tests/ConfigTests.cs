@@ -125,25 +125,32 @@ namespace CityGSR.Tests
         {
             string folder = LogManager.LogFolder;
             string thisMonth = "His_" + DateTime.Now.ToString("yyyyMM") + ".db";
+            string sevenDaysMonth = "His_" + DateTime.Now.AddDays(-6).ToString("yyyyMM") + ".db";
             string today = DateTime.Now.ToString("yyyy-MM-dd") + ".log";
-            foreach (string name in new[] { "His_201001.db", thisMonth, "2010-01-01.log", "notes.log" })
+            foreach (string name in new[] { "His_201001.db", thisMonth, sevenDaysMonth, "2010-01-01.log", "notes.log" })
                 using (File.Open(Path.Combine(folder, name), FileMode.OpenOrCreate)) { }
             Assert.True(File.Exists(Path.Combine(folder, today)));
 
-            string[] picked = program.Ui(() =>
+            Func<int, string[]> picked = index => program.Ui(() =>
             {
                 using (var form = new FormLogClear())
                 {
-                    ProgramFixture.Find<ComboBox>(form, "comboBoxTime").SelectedIndex = 1;
+                    ProgramFixture.Find<ComboBox>(form, "comboBoxTime").SelectedIndex = index;
                     var files = (FileInfo[])typeof(FormLogClear).GetMethod("GetClearFiles", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(form, null);
                     return files.Select(file => file.Name).ToArray();
                 }
             });
-            Assert.Contains("His_201001.db", picked);
-            Assert.Contains("2010-01-01.log", picked);
-            Assert.DoesNotContain(thisMonth, picked);
-            Assert.DoesNotContain(today, picked);
-            Assert.DoesNotContain("notes.log", picked);
+            string[] thisMonthPicked = picked(1);
+            Assert.Contains("His_201001.db", thisMonthPicked);
+            Assert.Contains("2010-01-01.log", thisMonthPicked);
+            Assert.DoesNotContain(thisMonth, thisMonthPicked);
+            Assert.DoesNotContain(today, thisMonthPicked);
+            Assert.DoesNotContain("notes.log", thisMonthPicked);
+
+            // 7 天: 含有保留日期的月份历史库不清理
+            string[] sevenDaysPicked = picked(0);
+            Assert.Contains("His_201001.db", sevenDaysPicked);
+            Assert.DoesNotContain(sevenDaysMonth, sevenDaysPicked);
         }
     }
 }

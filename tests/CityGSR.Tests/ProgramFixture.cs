@@ -117,7 +117,7 @@ namespace CityGSR.Tests
         /// <summary>Sends a request framed as MapTcp reads it and reads the framed answer.</summary>
         public static byte[] SendFramed(string requestText)
         {
-            using (var client = new TcpClient("localhost", Port))
+            using (var client = new TcpClient("localhost", Port) { ReceiveTimeout = 30000 })
             {
                 NetworkStream stream = client.GetStream();
                 byte[] request = Encoding.Default.GetBytes(requestText);

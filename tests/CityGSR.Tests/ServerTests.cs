@@ -5,6 +5,7 @@ using System.IO;
 using System.Linq;
 using System.Net.Sockets;
 using System.Text;
+using System.Threading;
 using System.Windows.Forms;
 using City.Server;
 using Xunit;
@@ -70,6 +71,41 @@ namespace CityGSR.Tests
             string[] rows = LoggedRows();
             Assert.Contains(ProgramFixture.MapName + "|GVP_MapServer.GetLegend|成功", rows);
             Assert.Contains(ProgramFixture.MapName + "|GVP_WebGisPlus.GetMapNameList|成功", rows);
+
+            // 缓存服务未运行时, 缓存请求得到异常应答
+            MapSession cacheSession = MapSessionManager.FindCacheSessionByMapName(ProgramFixture.MapName);
+            cacheSession.State = MapSessionState.Starting;
+            try
+            {
+                byte[] notReady = ProgramFixture.SendFramed(ProgramFixture.GetMapRequest(64, 48));
+                Assert.StartsWith("<PwReturn><flag>0</flag><code>ErrException</code>", Encoding.Default.GetString(notReady));
+            }
+            finally
+            {
+                cacheSession.State = MapSessionState.Alive;
+            }
+
+            // 多个线程同时分配唯一的 GIS 会话: 同一时刻只有一个得到它
+            ProgramFixture.WaitUntil(() => !MapSessionManager.Get(1).IsBusy, "the session to be free");
+            int holders = 0, mostHolders = 0;
+            Thread[] threads = Enumerable.Range(0, 4).Select(i => new Thread(() =>
+            {
+                for (int round = 0; round < 50000; round++)
+                {
+                    MapSession session = MapSessionManager.Lock(0, 0, MapSessionType.Default);
+                    if (session == null)
+                        continue;
+                    int now = Interlocked.Increment(ref holders);
+                    if (now > mostHolders)
+                        mostHolders = now;
+                    Thread.SpinWait(20);
+                    Interlocked.Decrement(ref holders);
+                    MapSessionManager.Free(session);
+                }
+            })).ToArray();
+            Array.ForEach(threads, thread => thread.Start());
+            Array.ForEach(threads, thread => thread.Join());
+            Assert.Equal(1, mostHolders);
         }
 
         static string[] LoggedRows()

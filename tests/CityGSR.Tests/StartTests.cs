@@ -1,6 +1,8 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Threading.Tasks;
+using City.Server;
 using Xunit;
 
 namespace CityGSR.Tests
@@ -15,6 +17,20 @@ namespace CityGSR.Tests
             {
                 Assert.True(kill.WaitForExit(30000));
                 Assert.True(target.WaitForExit(5000));
+            }
+        }
+
+        [Fact]
+        public void Wait_StoppedSessionTimesOutWhileItsProcessRuns()
+        {
+            using (Process process = Process.Start(new ProcessStartInfo("sleep", "60") { UseShellExecute = false }))
+            {
+                var session = new MapSession { _state = MapSessionState.Stopped, _winProcess = process };
+                var wait = Task.Run(() => session.Wait(MapSessionState.Stopped, 200));
+                Assert.True(wait.Wait(10000), "Wait did not time out");
+                Assert.False(wait.Result);
+                session.Kill();
+                Assert.True(session.Wait(MapSessionState.Stopped, 10000));
             }
         }
     }

@@ -76,7 +76,7 @@ namespace City.Server
 
                     channelProperty["portName"] = "citygsp" + System.Diagnostics.Process.GetCurrentProcess().Id;
                     channelProperty["name"] = "CityMapServer";
-                    channelProperty["authorizedGroup"] = "Everyone";
+                    channelProperty["authorizedGroup"] = System.Security.Principal.WindowsIdentity.GetCurrent().Name;
 
 
                     System.Runtime.Remoting.Channels.Ipc.IpcChannel ipcChannel = new System.Runtime.Remoting.Channels.Ipc.IpcChannel(

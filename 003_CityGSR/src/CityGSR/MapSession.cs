@@ -89,7 +89,7 @@ namespace City.Server
       }
     }
 
-    internal void OnException(MapRequestState requestState, Exception ex)
+    internal static void OnException(MapRequestState requestState, Exception ex)
     {
       requestState.HasException = true;
       requestState.ExceptionMessage = ex.Message;
@@ -364,9 +364,7 @@ namespace City.Server
           {
             if (_winProcess != null)
             {
-              if (!_winProcess.HasExited)
-                continue;
-              else
+              if (_winProcess.HasExited)
                 return true;
             }
             else
@@ -375,12 +373,10 @@ namespace City.Server
           else
             return true;
         }
-        else
+
+        if (millisecondsTimeout >= 0 && watch.ElapsedMilliseconds > millisecondsTimeout)
         {
-          if (millisecondsTimeout >= 0 && watch.ElapsedMilliseconds > millisecondsTimeout)
-          {
-            return false;
-          }
+          return false;
         }
 
         spin.SpinOnce();

@@ -155,7 +155,7 @@ namespace CityGSR
             var q = dbFiles.Where(fi => {
                 Match m = Regex.Match(fi.Name, @"(\d{4})(\d{2})");
                 DateTime dt = new DateTime(Convert.ToInt32(m.Groups[1].Value), Convert.ToInt32(m.Groups[2].Value), 1);
-                return dt < clearDate;
+                return dt.AddMonths(1) <= clearDate;
             })
             .Union(
                 traceFiles.Where(fi => {

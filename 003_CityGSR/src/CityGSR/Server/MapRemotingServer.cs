@@ -23,7 +23,7 @@ namespace City.Server
             Hashtable channelProperty = new Hashtable();
             channelProperty["portName"] = port > 0 ? "citygsr" + port : "citygsr";
             channelProperty["name"] = "CityGSR";
-            channelProperty["authorizedGroup"] = "Everyone";
+            channelProperty["authorizedGroup"] = System.Security.Principal.WindowsIdentity.GetCurrent().Name;
 
             serverChannel = new IpcServerChannel(channelProperty, serverProvider);
             ChannelServices.RegisterChannel(serverChannel, false);

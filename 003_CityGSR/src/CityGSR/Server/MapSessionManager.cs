@@ -349,6 +349,7 @@ namespace City.Server
 			{
 				MapSession session = null;
 				MapSession[] sessions = _sessions.ToArray();
+				lock (_sessions.SyncRoot)
 				foreach (MapSession s in sessions)
 				{
 					if (s._groupId == groupId &&

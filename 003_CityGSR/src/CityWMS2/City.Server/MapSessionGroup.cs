@@ -86,8 +86,11 @@ namespace City.Server
             if (_cacheRequestQueue.TryDequeue(out requestState))
             {
                 var cacheSession = MapSessionManager.FindCacheSessionByMapName(requestState.MapName);
-                if (cacheSession == null) return;
-                if (cacheSession.State != MapSessionState.Alived) return;
+                if (cacheSession == null || cacheSession.State != MapSessionState.Alived)
+                {
+                    MapSession.OnException(requestState, new Exception("缓存服务未就绪"));
+                    return;
+                }
                 requestState.MapSession = cacheSession;
                 requestState.MapSession.StartProcessByCache(requestState);
             }

@@ -183,6 +183,8 @@ namespace City.Server
         private Timer _timerTestAlive;
         private Timer _timerRestart;
         private Timer _timerDelayStart;
+        private Timer _timerReportFatal;
+        private DateTime _restartAllDate;
         private bool _pendingExit;
         private bool _isStarted;
 
@@ -239,8 +241,9 @@ namespace City.Server
 
                 List<MapSession> sessions = new List<MapSession>();
 
-                if (now.Hour == 6 && now.Minute == 30)
+                if (now.Hour == 6 && now.Minute == 30 && _restartAllDate != now.Date)
                 {
+                    _restartAllDate = now.Date;
                     // 重启所有进程
                     sessions.AddRange(MapSessionManager.AllSessions);
                 }
@@ -460,8 +463,8 @@ namespace City.Server
             _tracer.Warn("服务启动失败, 1 分钟后尝试再次启动");
             StopImmediately();
 
-            var timer = new Timer(state => Start(true));
-            timer.Change(60 * 1000, Timeout.Infinite);
+            _timerReportFatal = new Timer(state => { ((Timer)state).Dispose(); Start(true); });
+            _timerReportFatal.Change(60 * 1000, Timeout.Infinite);
         }
 
         public override object InitializeLifetimeService()
