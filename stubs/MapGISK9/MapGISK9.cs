@@ -1,5 +1,5 @@
 // Stand-in for MapGIS's native K9 engine (CMapProcessorK9, ATL.CBaseSerialOper, ATL.CImage), the renderer that
-// MapProcessorK9 (001_MapProcessor/src/MapProcessor/TelreTix.cs) wraps. The real engine is not available here.
+// MapProcessorK9 (src/CityGSC/MapProcessorK9.cs) wraps. The real engine is not available here.
 // This plain stand-in keeps the map names it is given, parses a request's XML into CBaseSerialOper's fields,
 // answers a PwReturn that fails with ErrMapName for a map it did not load, remembers which maps are cached,
 // draws a blank image in the background colour, and reports what it does through cliThisPointer to
