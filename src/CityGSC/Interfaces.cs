@@ -9,20 +9,14 @@ namespace City.Server
         Starting,
         Running,
         Stoping,
-        Stoped,
-        Loaded = Starting,
-        Alive = Running, Alived = Running, Ready = Running,
-        Closing = Stoping,
-        Dead = Stoped, Stopped = Stoped, Closed = Stoped
+        Stoped
     }
 
     public enum MapSessionType
     {
         Normal,
         Cache,
-        Risk,
-        Default = Normal, ScreenPrinter = Normal,
-        RenderOnly = Cache, CachedMapFileWorker = Cache
+        Risk
     }
 
     [Serializable]
@@ -56,7 +50,6 @@ namespace City.Server
         /// 未定义
         /// </summary>
         Undefined = 0x00,
-        None = Undefined,
         /// <summary>
         /// 关闭
         /// </summary>

@@ -116,7 +116,7 @@ namespace City.Server
 		{
 			try
 			{
-				if (this.session.State != MapSessionState.Loaded)
+				if (this.session.State != MapSessionState.Starting)
 				{
 					return;
 				}

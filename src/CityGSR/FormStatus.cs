@@ -120,11 +120,11 @@ namespace CityGSR
                     lvi.SubItems[1].Text = "启动中";
                     lvi.ImageKey = "Yellow";
                     break;
-                case MapSessionState.Closing:
+                case MapSessionState.Stoping:
                     lvi.SubItems[1].Text = "关闭中";
                     lvi.ImageKey = "Yellow";
                     break;
-                case MapSessionState.Closed:
+                case MapSessionState.Stoped:
                     lvi.SubItems[1].Text = "已关闭";
                     lvi.ImageKey = "Gray";
                     break;
@@ -138,7 +138,7 @@ namespace CityGSR
             {
                 lvi.ImageKey = "Red";
                 lvi.SubItems[2].ForeColor = lvi.ForeColor;
-                if (diag.Type == MapSessionType.CachedMapFileWorker)
+                if (diag.Type == MapSessionType.Cache)
                 {
                     lvi.SubItems[2].Text = "[缓存]" + diag.Description;
                 }

@@ -214,7 +214,7 @@ namespace City.Server
           diag.IsBusy = _cacheRefCount > 0;
         }
 
-        if (diag.State == MapSessionState.Ready && !diag.IsBusy)
+        if (diag.State == MapSessionState.Running && !diag.IsBusy)
         {
           diag.Description = "空闲";
         }
@@ -305,7 +305,7 @@ namespace City.Server
         case MapSessionState.Starting:
           Kill();
           break;
-        case MapSessionState.Ready:
+        case MapSessionState.Running:
           if (_winProcess != null && !_winProcess.HasExited)
           {
             try
@@ -322,7 +322,7 @@ namespace City.Server
           }
           else
           {
-            _state = MapSessionState.Stopped;
+            _state = MapSessionState.Stoped;
           }
 
           _status = "准备关闭...";
@@ -340,7 +340,7 @@ namespace City.Server
       }
 
       _continueRunning = false;
-      _state = MapSessionState.Stopped;
+      _state = MapSessionState.Stoped;
       _isBusy = false;
       _status = "";
       _freeWatch.Reset();
@@ -360,7 +360,7 @@ namespace City.Server
       {
         if (newState == _state)
         {
-          if (newState == MapSessionState.Stopped)
+          if (newState == MapSessionState.Stoped)
           {
             if (_winProcess != null)
             {
@@ -403,7 +403,7 @@ namespace City.Server
             goNextStep = false;
             break;
           }
-          else if (newState == MapSessionState.Stopped && session._winProcess != null && !session._winProcess.HasExited)
+          else if (newState == MapSessionState.Stoped && session._winProcess != null && !session._winProcess.HasExited)
           {
             goNextStep = false;
             break;
@@ -431,7 +431,7 @@ namespace City.Server
     public bool Restart(int millisecondsWaitForExit, int millisecondsWaitForStart, int millisecondsDelay)
     {
       Stop();
-      if (!Wait(MapSessionState.Stopped, millisecondsWaitForExit))
+      if (!Wait(MapSessionState.Stoped, millisecondsWaitForExit))
       {
         Kill();
       }
@@ -442,7 +442,7 @@ namespace City.Server
       }
 
       Start();
-      return Wait(MapSessionState.Ready, millisecondsWaitForStart);
+      return Wait(MapSessionState.Running, millisecondsWaitForStart);
     }
 
     public static void Restart(MapSession[] sessions, int millisecondsWaitForExit, int millisecondsWaitForStart)
@@ -472,7 +472,7 @@ namespace City.Server
       catch (Exception ex)
       {
         _continueRunning = false;
-        _state = MapSessionState.Stopped;
+        _state = MapSessionState.Stoped;
         throw ex;
       }
     }

@@ -82,7 +82,7 @@ namespace CityGSR.Tests
             });
             run.IsBackground = true;
             run.Start();
-            WaitUntil(() => session.State == MapSessionState.Alive, "session running");
+            WaitUntil(() => session.State == MapSessionState.Running, "session running");
             return processor;
         }
 

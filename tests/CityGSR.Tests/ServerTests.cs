@@ -82,7 +82,7 @@ namespace CityGSR.Tests
             }
             finally
             {
-                cacheSession.State = MapSessionState.Alive;
+                cacheSession.State = MapSessionState.Running;
             }
 
             // 多个线程同时分配唯一的 GIS 会话: 同一时刻只有一个得到它
@@ -92,7 +92,7 @@ namespace CityGSR.Tests
             {
                 for (int round = 0; round < 50000; round++)
                 {
-                    MapSession session = MapSessionManager.Lock(0, 0, MapSessionType.Default);
+                    MapSession session = MapSessionManager.Lock(0, 0, MapSessionType.Normal);
                     if (session == null)
                         continue;
                     int now = Interlocked.Increment(ref holders);

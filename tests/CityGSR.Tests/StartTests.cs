@@ -25,12 +25,12 @@ namespace CityGSR.Tests
         {
             using (Process process = Process.Start(new ProcessStartInfo("sleep", "60") { UseShellExecute = false }))
             {
-                var session = new MapSession { _state = MapSessionState.Stopped, _winProcess = process };
-                var wait = Task.Run(() => session.Wait(MapSessionState.Stopped, 200));
+                var session = new MapSession { _state = MapSessionState.Stoped, _winProcess = process };
+                var wait = Task.Run(() => session.Wait(MapSessionState.Stoped, 200));
                 Assert.True(wait.Wait(10000), "Wait did not time out");
                 Assert.False(wait.Result);
                 session.Kill();
-                Assert.True(session.Wait(MapSessionState.Stopped, 10000));
+                Assert.True(session.Wait(MapSessionState.Stoped, 10000));
             }
         }
     }

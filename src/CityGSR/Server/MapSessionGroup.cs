@@ -86,7 +86,7 @@ namespace City.Server
             if (_cacheRequestQueue.TryDequeue(out requestState))
             {
                 var cacheSession = MapSessionManager.FindCacheSessionByMapName(requestState.MapName);
-                if (cacheSession == null || cacheSession.State != MapSessionState.Alived)
+                if (cacheSession == null || cacheSession.State != MapSessionState.Running)
                 {
                     MapSession.OnException(requestState, new Exception("缓存服务未就绪"));
                     return;
@@ -102,7 +102,7 @@ namespace City.Server
 
             if (_normalRequestQueue.TryPeek(out requestState))
             {
-                var session = MapSessionManager.Lock(0, _id, MapSessionType.ScreenPrinter);
+                var session = MapSessionManager.Lock(0, _id, MapSessionType.Normal);
                 if (session == null) return;
 
                 if (_normalRequestQueue.TryDequeue(out requestState))

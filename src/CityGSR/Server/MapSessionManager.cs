@@ -31,7 +31,7 @@ namespace City.Server
 				System.Collections.Generic.List<MapSession> lst = new System.Collections.Generic.List<MapSession>();
 				foreach (MapSession s in _sessions.ToArray())
 				{
-					if (s.State == MapSessionState.Alive)
+					if (s.State == MapSessionState.Running)
 					{
 						lst.Add(s);
 					}
@@ -47,7 +47,7 @@ namespace City.Server
 				System.Collections.Generic.List<MapSession> lst = new System.Collections.Generic.List<MapSession>();
 				foreach (MapSession s in _sessions.ToArray())
 				{
-					if (s.State == MapSessionState.Dead)
+					if (s.State == MapSessionState.Stoped)
 					{
 						lst.Add(s);
 					}
@@ -106,7 +106,7 @@ namespace City.Server
                 {
                     MapSession s = new MapSession();
                     s._id = id++;
-                    s._type = MapSessionType.RenderOnly;
+                    s._type = MapSessionType.Cache;
 
                     _sessions.Add(s);
                 }
@@ -114,7 +114,7 @@ namespace City.Server
                 foreach (MapSession s in _sessions)
                 {
                     s.Start();
-                    s.Wait(MapSessionState.Alive, -1);
+                    s.Wait(MapSessionState.Running, -1);
                 }
 
                 MapServerHost.Tracer.Notice("所有服务已启动完毕");
@@ -174,7 +174,7 @@ namespace City.Server
                         MapSession s = new MapSession();
                         s._id = id++;
                         s._groupId = g.ID;
-                        s._type = MapSessionType.RenderOnly;
+                        s._type = MapSessionType.Cache;
 
                         _sessions.Add(s);
                     }
@@ -190,11 +190,11 @@ namespace City.Server
 
                     foreach (MapSession session in g.Sessions.Where(delegate (IMapSession s)
                     {
-                        return s.Type == MapSessionType.Default;
+                        return s.Type == MapSessionType.Normal;
                     }))
                     {
                         session.Start();
-                        session.Wait(MapSessionState.Alive, -1);
+                        session.Wait(MapSessionState.Running, -1);
                     }
 
                     MapServerHost.Tracer.Notice(string.Format("第 {0} 组服务启动完毕", g.ID + 1));
@@ -202,13 +202,13 @@ namespace City.Server
 
                 foreach (MapSession session in _sessions.Where(delegate (MapSession s)
                 {
-                    return s._type == MapSessionType.RenderOnly;
+                    return s._type == MapSessionType.Cache;
                 }))
                 {
                     MapServerHost.Tracer.Notice(string.Format("正在启动第 {0} 组的缓存服务", session.Group.ID + 1, session.Group.Name));
 
                     session.Start();
-                    session.Wait(MapSessionState.Alive, -1);
+                    session.Wait(MapSessionState.Running, -1);
 
                     MapServerHost.Tracer.Notice(string.Format("第 {0} 组的缓存服务启动完毕", session.Group.ID + 1));
                 }
@@ -251,7 +251,7 @@ namespace City.Server
 				bool success = false;
 				foreach (MapSession s in _sessions.ToArray())
 				{
-					if (s._state != MapSessionState.Dead)
+					if (s._state != MapSessionState.Stoped)
 					{
 						success = true;
 						break;
@@ -273,7 +273,7 @@ namespace City.Server
 		{
 			foreach (MapSession s in _sessions.ToArray())
 			{
-				if (s._state == MapSessionState.Alive)
+				if (s._state == MapSessionState.Running)
 				{
 					try
 					{
@@ -317,7 +317,7 @@ namespace City.Server
 
 			MapSession session = _sessions.FirstOrDefault(delegate(MapSession s)
 			{
-				return s._type == MapSessionType.RenderOnly &&
+				return s._type == MapSessionType.Cache &&
 					s._groupId == group.ID;
 			});
 
@@ -354,7 +354,7 @@ namespace City.Server
 				{
 					if (s._groupId == groupId &&
                         s._type == type && // 一定不能在帐户分组下, 调用未指定类型的渲染服务
-						s._state == MapSessionState.Alive &&
+						s._state == MapSessionState.Running &&
 						s._isBusy == false)
 					{
 						session = s;

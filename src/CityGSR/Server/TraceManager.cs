@@ -12,7 +12,7 @@ namespace City.Server
 
             EventLevelFlag = TraceType.Debug;
             FileLevelFlag = TraceType.Verbose;
-            ConsoleLevelFlag = TraceType.None;
+            ConsoleLevelFlag = TraceType.Undefined;
 
             try
             {
