@@ -237,29 +237,29 @@ namespace City.Server
             }
         }
 
-        private TraceHandlerK9 __evTrace;
+        private TraceHandlerK9 _trace;
         /// <summary>跟踪消息事件</summary>
         public event TraceHandlerK9 Trace
         {
             [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Synchronized)]
             add
             {
-                __evTrace = (TraceHandlerK9)System.Delegate.Combine(__evTrace, value);
+                _trace = (TraceHandlerK9)System.Delegate.Combine(_trace, value);
             }
             [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Synchronized)]
             remove
             {
-                __evTrace = (TraceHandlerK9)System.Delegate.Remove(__evTrace, value);
+                _trace = (TraceHandlerK9)System.Delegate.Remove(_trace, value);
             }
         }
 
         [System.Runtime.CompilerServices.SpecialName]
-        protected void raise_Trace(string value0, TraceTypeK9 value1)
+        protected void raise_Trace(string text, TraceTypeK9 traceType)
         {
-            TraceHandlerK9 handler = __evTrace;
+            TraceHandlerK9 handler = _trace;
             if (handler != null)
             {
-                handler(value0, value1);
+                handler(text, traceType);
             }
         }
 
@@ -371,10 +371,8 @@ namespace City.Server
             _gcHandleThis = System.Runtime.InteropServices.GCHandle.Alloc(this);
 
             var ptrThis = System.Runtime.InteropServices.GCHandle.ToIntPtr(_gcHandleThis).ToPointer();
-            var nativeObj = _mapProcessorK9;
-
-            nativeObj->DecObjType = CMapProcessorK9.DecObjTypeHandler;
-            nativeObj->cliThisPointer = ptrThis;
+            _mapProcessorK9->DecObjType = CMapProcessorK9.DecObjTypeHandler;
+            _mapProcessorK9->cliThisPointer = ptrThis;
         }
 
         public void FillBackgroud(System.Drawing.Bitmap bitmap)
@@ -391,7 +389,7 @@ namespace City.Server
 
         internal void OnTrace(System.String text, TraceTypeK9 traceType)
         {
-            TraceHandlerK9 handler = __evTrace;
+            TraceHandlerK9 handler = _trace;
             if (handler != null)
             {
                 handler(text, traceType);

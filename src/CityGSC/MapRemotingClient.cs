@@ -14,7 +14,7 @@ namespace City.Server
         /// <summary>
         /// 连接方式
         /// </summary>
-        private static string protocal = null;
+        private static string protocol = null;
         private static TcpChannel clientTcpChannel;
         private static System.Runtime.Remoting.Channels.Ipc.IpcChannel clientIpcChannel;
 
@@ -85,7 +85,7 @@ namespace City.Server
 
                     ChannelServices.RegisterChannel(ipcChannel, false);
 
-                    protocal = "ipc";
+                    protocol = "ipc";
                     clientIpcChannel = ipcChannel;
                 }
             }
@@ -95,7 +95,7 @@ namespace City.Server
             }
 
             // 主机不是本机, 尝试 TCP 连接
-            if (protocal == null)
+            if (protocol == null)
 
             {
                 BinaryServerFormatterSinkProvider serverProvider = new BinaryServerFormatterSinkProvider();
@@ -107,12 +107,12 @@ namespace City.Server
                 channelProperty["name"] = "client";
                 channelProperty["port"] = 0;
 
-                TcpChannel ipcChannel = new TcpChannel(channelProperty, channelProvider, serverProvider);
+                TcpChannel tcpChannel = new TcpChannel(channelProperty, channelProvider, serverProvider);
 
-                ChannelServices.RegisterChannel(ipcChannel, false);
+                ChannelServices.RegisterChannel(tcpChannel, false);
 
-                protocal = "tcp";
-                clientTcpChannel = ipcChannel;
+                protocol = "tcp";
+                clientTcpChannel = tcpChannel;
             }
         }
 
@@ -148,7 +148,7 @@ namespace City.Server
                 }
             }
             catch { }
-            protocal = null;
+            protocol = null;
             clientTcpChannel = null;
             clientIpcChannel = null;
         }
@@ -159,7 +159,7 @@ namespace City.Server
         /// <returns></returns>
         public static bool IsRunning()
         {
-            if (protocal != null)
+            if (protocol != null)
                 return true;
             return false;
         }
@@ -170,14 +170,14 @@ namespace City.Server
         /// <returns></returns>
         public static IMapServerHost GetServerHost(string host, string port)
         {
-            if (protocal == null)
+            if (protocol == null)
                 throw new InvalidOperationException("先调用 Start() 初始化");
 
             try
             {
                 IMapServerHost serverHost = null;
 
-                switch (protocal)
+                switch (protocol)
                 {
                     case "ipc":
                         serverHost = (IMapServerHost)Activator.GetObject(typeof(IMapServerHost), "ipc://citygsr" + port + "/Server");

@@ -215,8 +215,8 @@ namespace CityGSR
 
         private void iGroupConfig_Click(object sender, EventArgs e)
         {
-            FormGroup formGruop = new FormGroup(this.serverConfig);
-            if(formGruop.ShowDialog(this) != DialogResult.OK)
+            FormGroup formGroup = new FormGroup(this.serverConfig);
+            if(formGroup.ShowDialog(this) != DialogResult.OK)
             {
                 return;
             }

@@ -52,8 +52,7 @@ namespace CityGSR
 
         public static void SetVistaTheme(Control control)
         {
-            var hwnd = control.Handle;
-            FormGroup.SetWindowTheme(hwnd, "Explorer", null);
+            FormGroup.SetWindowTheme(control.Handle, "Explorer", null);
         }
 
         public static void SetDoubleBuffered(Control control)
@@ -282,7 +281,7 @@ namespace CityGSR
             }
 
             // Check if an item is selected
-            var selectedNode = hti.Node as TreeNode;
+            var selectedNode = hti.Node;
             if (selectedNode == null)
             {
                 return;
@@ -290,7 +289,7 @@ namespace CityGSR
 
             if (selectedNode.Level > 0)
             {
-                selectedNode = hti.Node.Parent as TreeNode;
+                selectedNode = hti.Node.Parent;
             }
 
             // Set selected item
@@ -332,7 +331,7 @@ namespace CityGSR
             }
 
             // Check if an item is selected
-            var selectedNode = hti.Node as TreeNode;
+            var selectedNode = hti.Node;
             if (selectedNode == null)
             {
                 return;
@@ -340,7 +339,7 @@ namespace CityGSR
 
             if (selectedNode.Level > 0)
             {
-                selectedNode = hti.Node.Parent as TreeNode;
+                selectedNode = hti.Node.Parent;
             }
 
             // Set selected item
@@ -390,8 +389,8 @@ namespace CityGSR
 
         private void treeViewGroups_ItemDrag(object sender, ItemDragEventArgs e)
         {
-            var label = e.Item as TreeNode;
-            if (label.Level == 0)
+            var node = e.Item as TreeNode;
+            if (node.Level == 0)
             {
                 return;
             }

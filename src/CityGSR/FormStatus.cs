@@ -230,8 +230,7 @@ namespace CityGSR
 
         static void SetVistaTheme(Control control)
         {
-            var handle = control.Handle;
-            SetWindowTheme(handle, "Explorer", null);
+            SetWindowTheme(control.Handle, "Explorer", null);
         }
 
         static void SetDoubleBuffered(Control control)

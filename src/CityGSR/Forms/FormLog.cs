@@ -34,8 +34,7 @@ namespace CityGSR
 
         public static void SetVistaTheme(Control control)
         {
-            IntPtr ptr = control.Handle;
-            SetWindowTheme(ptr, "Explorer", null);
+            SetWindowTheme(control.Handle, "Explorer", null);
         }
 
         public static void SetDoubleBuffered(Control control)

@@ -27,9 +27,9 @@ namespace City.Server
             get
             {
                 int len = 0;
-                foreach (MapSessionGroup grou in MapSessionManager.Groups)
+                foreach (MapSessionGroup group in MapSessionManager.Groups)
                 {
-                    len += grou.QueueLength;
+                    len += group.QueueLength;
                 }
                 return len;
             }

@@ -366,14 +366,14 @@ namespace City.Server
                 else
                 {
                     // 只有一个分组时的情况
-                    var @group = new MapSessionGroup
+                    var group = new MapSessionGroup
                         (
                             0,
                             null,
                             _config.DomainConfigs.Select(c => c.Name).ToArray()
                         );
 
-                    list.Add(@group);
+                    list.Add(group);
                 }
             }
 

@@ -248,17 +248,17 @@ namespace City.Server
 			while (true)
 			{
 				// 遍历会话列表, 只要存在未停止的线程, 就继续等待
-				bool success = false;
+				bool anyRunning = false;
 				foreach (MapSession s in _sessions.ToArray())
 				{
 					if (s._state != MapSessionState.Stoped)
 					{
-						success = true;
+						anyRunning = true;
 						break;
 					}
 				}
 
-				if (success == false)
+				if (anyRunning == false)
 					return true;
 
 				if (watch.ElapsedMilliseconds > millisecondsTimeout)

@@ -241,16 +241,14 @@ namespace City.Server
                 var lengthBytes = BitConverter.GetBytes(length);
                 while (offset < lengthBytes.Length)
                 {
-                    var length1 = lengthBytes.Length - offset;
-                    offset += socket.Send(lengthBytes, offset, length1, SocketFlags.None);
+                    offset += socket.Send(lengthBytes, offset, lengthBytes.Length - offset, SocketFlags.None);
                 }
 
                 offset = 0;
 
                 while (offset < responseBuffer.Length)
                 {
-                    var length2 = Math.Min(responseBuffer.Length - offset, 65536);
-                    offset += socket.Send(responseBuffer, offset, length2, SocketFlags.None);
+                    offset += socket.Send(responseBuffer, offset, Math.Min(responseBuffer.Length - offset, 65536), SocketFlags.None);
                 }
             }
         }

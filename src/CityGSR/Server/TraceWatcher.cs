@@ -50,11 +50,11 @@ namespace City.Server
         }
 
         public event System.Action<TraceItem> TraceHandler;
-        public void Trace(TraceItem items)
+        public void Trace(TraceItem item)
         {
             try
             {
-                this.TraceHandler(items);
+                this.TraceHandler(item);
             }
             catch 
             {
