@@ -304,7 +304,7 @@ namespace City.Server
 
         public unsafe void CacheMap(string mapName, bool huanyuan, bool highQuality)
         {
-            _cacheLock.AcquireWriterLock(-1);
+            _cacheLock.AcquireWriterLock(System.Threading.Timeout.Infinite);
             try
             {
                 if (_mapProcessorK9->CacheMap(mapName, huanyuan, highQuality) == 0)
@@ -318,7 +318,7 @@ namespace City.Server
 
         public unsafe void FreeCacheMap(string mapName)
         {
-            _cacheLock.AcquireWriterLock(-1);
+            _cacheLock.AcquireWriterLock(System.Threading.Timeout.Infinite);
             try
             {
                 _mapProcessorK9->FreeCacheMap(mapName);
@@ -336,7 +336,7 @@ namespace City.Server
             int width, int height, int dpi, int[] layerStates, System.Drawing.Bitmap canvas)
         {
             var bitmap = canvas ?? new System.Drawing.Bitmap(width, height, System.Drawing.Imaging.PixelFormat.Format32bppArgb);
-            _cacheLock.AcquireReaderLock(-1);
+            _cacheLock.AcquireReaderLock(System.Threading.Timeout.Infinite);
             try
             {
                 if (_mapProcessorK9->DrawMap(mapName, xmin, xmax, ymin, ymax, dpi, layerStates, bitmap) == 0)

@@ -231,12 +231,12 @@ namespace City.Server
                     }
                     if (_avalible)
                     {
-                        _timerDelivery.Change(30000, -1);
+                        _timerDelivery.Change(30000, Timeout.Infinite);
                     }
                 });
             if (_avalible)
             {
-                _timerDelivery.Change(30000, -1);
+                _timerDelivery.Change(30000, Timeout.Infinite);
             }
         }
 

@@ -227,7 +227,7 @@ namespace City.Server
                     Start();
                 });
 
-            _timerForDelay.Change(millisecondsDelay, -1);
+            _timerForDelay.Change(millisecondsDelay, Timeout.Infinite);
         }
 
 		public static void Stop()
