@@ -395,7 +395,7 @@ namespace CityGSR
                 return;
             }
 
-            treeViewGroups.SelectedNode = e.Item as TreeNode;
+            treeViewGroups.SelectedNode = node;
             treeViewGroups.DoDragDrop("_domainMovingFromTree_", DragDropEffects.Move);
         }
 
