@@ -24,7 +24,7 @@ namespace CityGSR.Tests
     /// cache is on. Each citygsp.exe that MapSession starts refuses at the dongle check; the fixture then plays
     /// that process's part from just after the check, as citygsp's Program does.
     /// </summary>
-    public class ProgramFixture
+    public class ProgramFixture : IDisposable
     {
         public const int Port = 19731;
         public const string MapName = "供水";
@@ -33,6 +33,7 @@ namespace CityGSR.Tests
         public MapProcessor Processor;
         public MapProcessor CacheProcessor;
         public readonly List<Process> RefusedProcesses = new List<Process>();
+        readonly Thread ui;
 
         public ProgramFixture()
         {
@@ -45,7 +46,7 @@ namespace CityGSR.Tests
             config.Save(null);
 
             var loaded = new ManualResetEventSlim();
-            var ui = new Thread(() =>
+            ui = new Thread(() =>
             {
                 FormMain = new FormMain(new[] { "nodelay" });
                 FormMain.Load += (s, e) => loaded.Set();
@@ -59,6 +60,16 @@ namespace CityGSR.Tests
             IMapServerHost host = MapRemotingClient.GetServerHost("localhost", "");
             Processor = PlaySession(host, 1);
             CacheProcessor = PlaySession(host, 2);
+        }
+
+        /// <summary>
+        /// Ends the console's message loop before the test domain unloads: aborted while it paints, Mono would close
+        /// FormMain through FormClosing, whose exit dialog no one answers.
+        /// </summary>
+        public void Dispose()
+        {
+            Ui(FormMain.Dispose);
+            ui.Join(10000);
         }
 
         MapProcessor PlaySession(IMapServerHost host, int sessionId)
