@@ -156,9 +156,11 @@ namespace City.Server
 				this.session.State = MapSessionState.Stoped;
 				this.session.Status = "";
 			}
-			catch
+			catch (Exception e)
 			{
-				
+				this.tracer.Error(String.Format("线程运行时发生异常: {0}", e.Message));
+				this.tracer.Debug(e.StackTrace);
+				this.session.State = MapSessionState.Stoped;
 			}
 		}
 
@@ -295,9 +297,11 @@ namespace City.Server
 				this.session.State = MapSessionState.Stoped;
 				this.session.Status = "";
 			}
-			catch
+			catch (Exception e)
 			{
-
+				this.tracer.Error(String.Format("缓存线程运行时发生异常: {0}", e.Message));
+				this.tracer.Debug(e.StackTrace);
+				this.session.State = MapSessionState.Stoped;
 			}
 		}
 		public bool CacheMap(MapCacheEntry cacheMap)

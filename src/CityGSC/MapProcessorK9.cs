@@ -343,6 +343,12 @@ namespace City.Server
                     throw new MapProcessorK9Exception("绘制地图失败: " + mapName);
                 return bitmap;
             }
+            catch
+            {
+                if (canvas == null)
+                    bitmap.Dispose();
+                throw;
+            }
             finally
             {
                 _cacheLock.ReleaseReaderLock();
@@ -398,7 +404,8 @@ namespace City.Server
 
         private unsafe void DisposeManaged()
         {
-            _gcHandleThis.Free();
+            if (_gcHandleThis.IsAllocated)
+                _gcHandleThis.Free();
 
             if (_cacheLock != null)
             {

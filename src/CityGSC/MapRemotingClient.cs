@@ -191,8 +191,9 @@ namespace City.Server
 
                 return serverHost;
             }
-            catch
+            catch (Exception ex) when (ex is System.Runtime.Remoting.RemotingException || ex is SocketException)
             {
+                // 连接不到服务器
                 return null;
             }
         }

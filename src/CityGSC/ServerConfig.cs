@@ -184,7 +184,10 @@ namespace City.Server
 					catch { }
 				}
 			}
-			catch { }
+			catch
+			{
+				throw;
+			}
 			return serverConfig;
 		}
 	}

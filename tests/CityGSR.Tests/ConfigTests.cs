@@ -31,6 +31,11 @@ namespace CityGSR.Tests
                 Assert.Equal((CacheUpdateFrequency)Enum.Parse(typeof(CacheUpdateFrequency), name), ServerConfig.Load(configPath).DomainConfigs.Single().CacheUpdateFrequency);
             }
             Assert.Equal(4, new[] { CacheUpdateFrequency.Disable, CacheUpdateFrequency.Daily, CacheUpdateFrequency.Hourly, CacheUpdateFrequency.QuarterHour }.Distinct().Count());
+
+            // 无法读取的 Deploy-Map.xml: 报错, 而不是给出没有地图的配置 (之后保存会覆盖两个文件)
+            File.WriteAllText(deployPath, "<Deploy-Map><MapItem>");
+            Assert.ThrowsAny<System.Xml.XmlException>(() => ServerConfig.Load(configPath));
+            File.WriteAllText(deployPath, "<Deploy-Map></Deploy-Map>");
         }
 
         static DialogResult Edit(DomainConfig domainConfig, Action<FormConfigItem> edit, string button)

@@ -136,6 +136,11 @@ namespace CityGSR.Tests
             Assert.StartsWith("失败: ErrMapName", message);
 
             Assert.Throws<MapProcessorK9Exception>(() => program.Processor.ProcessRequest(ProgramFixture.MapName, "GVP_MapServer.GetLegend", "not xml"));
+
+            // 重复释放同一个 K9 处理器
+            var processorK9 = new MapProcessorK9();
+            processorK9.Dispose();
+            processorK9.Dispose();
         }
 
         [Fact]
