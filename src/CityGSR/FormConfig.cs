@@ -53,6 +53,12 @@ namespace CityGSR
                 this.serverConfig = new ServerConfig();
             }
 
+            this.textBoxPort.Text = Convert.ToString(this.serverConfig.Port);
+            if (serverConfig.Concurrent > 0)
+            {
+                this.textBoxConcurrent.Text = Convert.ToString(this.serverConfig.Concurrent);
+            }
+
             ReloadConfig();            
         }
 
@@ -69,12 +75,6 @@ namespace CityGSR
 
         private void ReloadConfig()
         {
-            this.textBoxPort.Text = Convert.ToString(this.serverConfig.Port);
-            if (serverConfig.Concurrent > 0)
-            {
-                this.textBoxConcurrent.Text = Convert.ToString(this.serverConfig.Concurrent);
-            }
-
             this.listViewTiles.Items.Clear();
             this.listViewTiles.Groups.Clear();
 
@@ -169,7 +169,15 @@ namespace CityGSR
 
         private void iSave_Click(object sender, EventArgs e)
         {
-            SaveConfig();
+            try
+            {
+                SaveConfig();
+            }
+            catch (Exception ex) when (ex is FormatException || ex is OverflowException)
+            {
+                MessageBox.Show(this, ex.Message, this.Text, MessageBoxButtons.OK, MessageBoxIcon.Warning);
+                return;
+            }
             this.DialogResult = DialogResult.OK;
         }
 
@@ -215,12 +223,14 @@ namespace CityGSR
 
         private void iGroupConfig_Click(object sender, EventArgs e)
         {
-            FormGroup formGroup = new FormGroup(this.serverConfig);
-            if(formGroup.ShowDialog(this) != DialogResult.OK)
+            using (FormGroup formGroup = new FormGroup(this.serverConfig))
             {
-                return;
+                if(formGroup.ShowDialog(this) != DialogResult.OK)
+                {
+                    return;
+                }
+                ReloadConfig();
             }
-            ReloadConfig();
         }
 
         protected override void Dispose(bool disposing)

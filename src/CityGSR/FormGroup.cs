@@ -239,6 +239,13 @@ namespace CityGSR
                 return;
             }
 
+            // 分组名以逗号分隔保存, 不能为空或含有逗号
+            if (e.Label != null && (string.IsNullOrWhiteSpace(e.Label) || e.Label.Contains(",")))
+            {
+                e.CancelEdit = true;
+                return;
+            }
+
             foreach (TreeNode node in treeViewGroups.Nodes)
             {
                 if (node == e.Node)
@@ -246,7 +253,7 @@ namespace CityGSR
                     continue;
                 }
 
-                if (string.Compare(node.Text, e.Label) != 0)
+                if (string.Compare(node.Text, e.Label, true) != 0)
                 {
                     continue;
                 }

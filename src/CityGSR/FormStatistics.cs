@@ -758,7 +758,11 @@ namespace CityGSR
                         }
                     }
                 }
-                catch { }
+                catch (Exception ex)
+                {
+                    this.Invoke(new Action(() => { MessageBox.Show(this, "统计日志请求数量时发生异常：" + ex.Message, "异常"); }));
+                    return;
+                }
             }
 
             #endregion

@@ -270,13 +270,17 @@ namespace CityGSR
             iRestartGroup.Enabled = false;
             iRestartAll.Enabled = false;
 
+            Exception error = null;
             Action action = () =>
             {
                 try
                 {
                     _serverHost.RestartSessions(sessions, 5000, 20000);
                 }
-                catch { }
+                catch (Exception ex)
+                {
+                    error = ex;
+                }
 
                 return;
             };
@@ -293,6 +297,11 @@ namespace CityGSR
                     iRestartSession.Enabled = true;
                     iRestartGroup.Enabled = true;
                     iRestartAll.Enabled = true;
+
+                    if (error != null)
+                    {
+                        MessageBox.Show(this, error.Message, "重启失败", MessageBoxButtons.OK, MessageBoxIcon.Warning);
+                    }
                 }));
 
                 return;

@@ -127,6 +127,8 @@ namespace City.Server
             {
                 return;
             }
+            _avalible = false;
+            _timerDelivery.Change(Timeout.Infinite, Timeout.Infinite);
             _loggerQueue.CompleteAdding();
             _dequeueAsyncResult.AsyncWaitHandle.WaitOne();
         }
@@ -222,7 +224,7 @@ namespace City.Server
                 {
                     DateTime now = DateTime.Now;
                     // 认为0点0分可以交割
-                    if (now.Hour == 0 && now.Minute == 0)
+                    if (_avalible && now.Hour == 0 && now.Minute == 0)
                     {
                         _loggerQueue.Add(new LoggerCommand()
                         {
@@ -321,6 +323,14 @@ namespace City.Server
                                 }
                                 trans.Commit();
                             }
+                        }
+
+                        // 已交割的行从主日志数据库中删除, 以免后续交割失败后再次交割
+                        using (SQLiteCommand cmdDelete = mainConnection.CreateCommand())
+                        {
+                            cmdDelete.CommandText = string.Format(
+                                "DELETE FROM MAIN WHERE MAIN.请求时间 < {0} AND MAIN.请求时间 >= {1}", deliverTime.Ticks, monthBegin.Ticks);
+                            cmdDelete.ExecuteNonQuery();
                         }
 
                         deliverTime = monthBegin;

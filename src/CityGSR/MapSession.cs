@@ -268,6 +268,10 @@ namespace City.Server
     public void Start()
     {
       _isBusy = false;
+      if (_winProcess != null)
+      {
+        _winProcess.Dispose();
+      }
       _winProcess = null;
       _processId = 0;
       _processor = null;
@@ -541,15 +545,17 @@ namespace City.Server
           IncrementExceptionTimes();
           OnException(requestState, ex);
         }
-
-        lock (_freeWatch)
+        finally
         {
-          --_cacheRefCount;
-          if (_cacheRefCount == 0)
+          lock (_freeWatch)
           {
-            _busyWatch.Stop();
-            _freeWatch.Reset();
-            _freeWatch.Start();
+            --_cacheRefCount;
+            if (_cacheRefCount == 0)
+            {
+              _busyWatch.Stop();
+              _freeWatch.Reset();
+              _freeWatch.Start();
+            }
           }
         }
 

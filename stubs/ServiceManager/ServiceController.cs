@@ -1,6 +1,7 @@
 // Stand-in for Windows's service control manager (System.ServiceProcess.ServiceController), which Mono does not
 // implement (GetServices throws NotImplementedException). It has only the members that DataStoreServiceController
 // calls and keeps the services registered with it in memory: none on this machine, which has no Windows services.
+using System;
 using System.Collections.Generic;
 using System.ServiceProcess;
 using System.Threading;
@@ -25,10 +26,15 @@ namespace City.Server
             Status = ServiceControllerStatus.Running;
         }
 
-        public void WaitForStatus(ServiceControllerStatus desiredStatus)
+        public void WaitForStatus(ServiceControllerStatus desiredStatus, TimeSpan timeout)
         {
+            DateTime until = DateTime.UtcNow + timeout;
             while (Status != desiredStatus)
             {
+                if (DateTime.UtcNow >= until)
+                {
+                    throw new System.ServiceProcess.TimeoutException("服务未在指定时间内进入状态 " + desiredStatus);
+                }
                 Thread.Sleep(250);
             }
         }

@@ -38,6 +38,37 @@ namespace CityGSR.Tests
             File.WriteAllText(deployPath, "<Deploy-Map></Deploy-Map>");
         }
 
+        [Fact]
+        public void Config_KeepsUnsavedPortOverAddAndRefusesInvalidPort()
+        {
+            program.Ui(() =>
+            {
+                using (var form = new FormConfig())
+                {
+                    form.Show();
+                    var port = ProgramFixture.Find<TextBox>(form, "textBoxPort");
+                    int services = ProgramFixture.Find<ListView>(form, "listViewTiles").Items.Count;
+
+                    // 添加服务后, 未保存的端口仍是用户输入的
+                    port.Text = "12345";
+                    ProgramFixture.WhenShown(shown => shown is FormConfigItem, shown => ProgramFixture.Find<Button>(shown, "iOK").PerformClick());
+                    ProgramFixture.Find<Button>(form, "iAdd").PerformClick();
+                    Assert.Equal(services + 1, ProgramFixture.Find<ListView>(form, "listViewTiles").Items.Count);
+                    Assert.Equal("12345", port.Text);
+
+                    // 非数字端口: 提示, 不保存, 窗口不关闭
+                    string saved = File.ReadAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "CityGSR.config"));
+                    port.Text = "abc";
+                    string shownText = null;
+                    ProgramFixture.WhenShown(shown => shown != form && shown.Text == form.Text, shown => { shownText = shown.Text; shown.Close(); });
+                    ProgramFixture.Find<Button>(form, "iSave").PerformClick();
+                    Assert.Equal(form.Text, shownText);
+                    Assert.Equal(DialogResult.None, form.DialogResult);
+                    Assert.Equal(saved, File.ReadAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "CityGSR.config")));
+                }
+            });
+        }
+
         static DialogResult Edit(DomainConfig domainConfig, Action<FormConfigItem> edit, string button)
         {
             using (var form = new FormConfigItem(domainConfig))
@@ -115,6 +146,21 @@ namespace CityGSR.Tests
 
                     form.ReadConfig();
                     Assert.Equal("排水", tree.Nodes[0].Nodes[0].Text);
+
+                    // 分组改名: 只差大小写、含逗号或为空的名称不被接受 (分组以逗号连接保存, 读取时不分大小写)
+                    tree.Nodes.Add("East");
+                    Func<string, string> rename = label =>
+                    {
+                        tree.Nodes[0].BeginEdit();
+                        tree.Controls.OfType<TextBox>().Single().Text = label;
+                        tree.Nodes[0].EndEdit(false);
+                        return tree.Nodes[0].Text;
+                    };
+                    Assert.Equal("西区", rename("西区"));
+                    Assert.Equal("西区", rename("EAST"));
+                    Assert.Equal("西区", rename("东,西"));
+                    Assert.Equal("西区", rename(" "));
+                    tree.Nodes.RemoveAt(1);
 
                     ProgramFixture.Find<Button>(form, "iClear").PerformClick();
                     form.WriteConfig();

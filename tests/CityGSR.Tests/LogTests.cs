@@ -51,6 +51,63 @@ namespace CityGSR.Tests
             Assert.Equal(0, Count(null, "Deliver.Old"));
             Assert.Equal(1, Count(null, "Deliver.New"));
             Assert.Equal(1, Count(Path.Combine(LogManager.LogFolder, "His_" + old.ToString("yyyyMM") + ".db"), "Deliver.Old"));
+
+            // 较早月份的历史库无法写入: 已交割的月份不留在主库, 再次交割时不重复
+            DateTime older = old.AddMonths(-3);
+            string olderDbPath = Path.Combine(LogManager.LogFolder, "His_" + older.ToString("yyyyMM") + ".db");
+            Append(old, "交割", "Deliver.Again", 1, "成功", 1);
+            Append(older, "交割", "Deliver.Older", 1, "成功", 1);
+            ProgramFixture.WaitUntil(() => Count(null, "Deliver.Again") == 1 && Count(null, "Deliver.Older") == 1, "the rows in Log.db");
+            Directory.CreateDirectory(olderDbPath);
+            using (SQLiteConnection connection = LogManager.OpenDbConnection())
+                LogManager.Deliver(connection);
+            Assert.Equal(0, Count(null, "Deliver.Again"));
+            Assert.Equal(1, Count(null, "Deliver.Older"));
+
+            Directory.Delete(olderDbPath);
+            using (SQLiteConnection connection = LogManager.OpenDbConnection())
+                LogManager.Deliver(connection);
+            Assert.Equal(1, Count(Path.Combine(LogManager.LogFolder, "His_" + old.ToString("yyyyMM") + ".db"), "Deliver.Again"));
+            Assert.Equal(1, Count(olderDbPath, "Deliver.Older"));
+        }
+
+        [Fact]
+        public void LogViewer_OpensHistoryRowInSimulator()
+        {
+            DateTime old = LogManager.SeparationTime - TimeSpan.FromDays(2) + TimeSpan.FromHours(12);
+            LogManager.Append(old, "test", "Viewer.Old", "查看", 1, 10, "成功", 1, 2, 3, 4, 5, "<PwRequest>history</PwRequest>", "");
+            ProgramFixture.WaitUntil(() => Count(null, "Viewer.Old") == 1, "the row in Log.db");
+            using (SQLiteConnection connection = LogManager.OpenDbConnection())
+                LogManager.Deliver(connection);
+
+            FormLog form = program.Ui(() =>
+            {
+                var log = new FormLog(program.FormMain);
+                log.Show();
+                return log;
+            });
+            ListView list = program.Ui(() => ProgramFixture.Find<ListView>(form, "listViewLog"));
+            ProgramFixture.WaitUntil(() => program.Ui(() => list.Tag) != null, "today's log");
+            object today = program.Ui(() => list.Tag);
+            program.Ui(() => ProgramFixture.Find<DateTimePicker>(form, "dateTimePicker").Value = old);
+            ProgramFixture.WaitUntil(() => program.Ui(() =>
+            {
+                if (list.Tag != today)
+                    return true;
+                ProgramFixture.Find<Button>(form, "iRefresh").PerformClick();
+                return false;
+            }), "the history log");
+
+            // 双击历史日志的一行: 模拟器显示这一行的请求文本
+            program.Ui(() =>
+            {
+                int index = Enumerable.Range(0, list.VirtualListSize).First(i => list.Items[i].SubItems[2].Text == "Viewer.Old");
+                list.SelectedIndices.Add(index);
+                typeof(Control).GetMethod("OnDoubleClick", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).Invoke(list, new object[] { EventArgs.Empty });
+                Assert.Equal("<PwRequest>history</PwRequest>", program.FormMain.FormSimulate.RequestText);
+                program.FormMain.FormSimulate.Dispose();
+                form.Dispose();
+            });
         }
 
         [Fact]

@@ -114,6 +114,21 @@ namespace CityGSR.Tests
             return (T)parent.Controls.Find(name, true).Single();
         }
 
+        /// <summary>On the UI thread: runs action on the first open form that matches, once it shows (a modal dialog or a message box).</summary>
+        public static void WhenShown(Func<Form, bool> match, Action<Form> action)
+        {
+            var timer = new System.Windows.Forms.Timer { Interval = 50 };
+            timer.Tick += (sender, e) =>
+            {
+                Form shown = Application.OpenForms.Cast<Form>().FirstOrDefault(form => form.Visible && match(form));
+                if (shown == null)
+                    return;
+                timer.Dispose();
+                action(shown);
+            };
+            timer.Start();
+        }
+
         public static void WaitUntil(Func<bool> condition, string what, int milliseconds = 60000)
         {
             Stopwatch watch = Stopwatch.StartNew();

@@ -67,6 +67,15 @@ namespace CityGSR.Tests
             using (var picture = ProgramFixture.Picture(ProgramFixture.SendFramed(ProgramFixture.GetMapRequest(64, 48))))
                 Assert.Equal(new System.Drawing.Size(64, 48), picture.Size);
 
+            // 请求未收完客户端就断开发送: 服务器关闭连接
+            using (var client = new TcpClient("localhost", ProgramFixture.Port) { ReceiveTimeout = 10000 })
+            {
+                NetworkStream stream = client.GetStream();
+                stream.Write(BitConverter.GetBytes(100), 0, 4);
+                client.Client.Shutdown(SocketShutdown.Send);
+                Assert.Equal(0, stream.Read(new byte[16], 0, 16));
+            }
+
             ProgramFixture.WaitUntil(() => LoggedRows().Contains(ProgramFixture.MapName + "|GVP_MapServer.GetMap|成功"), "the request log");
             string[] rows = LoggedRows();
             Assert.Contains(ProgramFixture.MapName + "|GVP_MapServer.GetLegend|成功", rows);
@@ -166,6 +175,35 @@ namespace CityGSR.Tests
                 Assert.Equal(new System.Drawing.Size(30, 20), picture.Size);
 
             Assert.Throws<Exception>(() => program.CacheProcessor.ProcessRequestByCache(ProgramFixture.MapName, "GVP_MapServer.GetLegend", ""));
+
+            // 异常回调本身出错时, 缓存会话也回到空闲
+            var cacheSession = new MapSession { _id = 9, _type = MapSessionType.Cache, _processor = program.CacheProcessor };
+            var failing = new MapRequestState { MapName = "缓存", RequestCode = "GVP_MapServer.GetLegend", RequestText = "", CallbackException = state => { throw new IOException("回调失败"); } };
+            cacheSession.StartProcessByCache(failing);
+            ProgramFixture.WaitUntil(() => failing.HasException && !cacheSession.Diag.IsBusy, "the cache session to be free", 10000);
+
+            // 分组名只差大小写: 分组的缓存条目就是它启用缓存的地图
+            ServerConfig config = MapServerHost.Instance.GetConfig();
+            var east = new DomainConfig { Name = "排水", Group = "east", EnableCache = true };
+            string groups = config.Groups;
+            lock (config)
+            {
+                config.DomainConfigs.Add(east);
+                config.Groups = "East";
+            }
+            try
+            {
+                MapSessionGroup group = MapServerHost.Instance.LoadMapSessionGroups().Single(g => g.Name == "East");
+                Assert.Equal(group.MapNames, MapServerHost.Instance.GetCacheEntries(group.Name).Select(entry => entry.MapName));
+            }
+            finally
+            {
+                lock (config)
+                {
+                    config.DomainConfigs.Remove(east);
+                    config.Groups = groups;
+                }
+            }
         }
 
         [Fact]

@@ -50,6 +50,10 @@ namespace CityGSR
             {
                 components.Dispose();
             }
+            if (disposing)
+            {
+                _timerRefresh.Dispose();
+            }
             base.Dispose(disposing);
         }
 
@@ -390,6 +394,7 @@ namespace CityGSR
 
         private void TimerRefresh(object state)
         {
+            SQLiteConnection connection = null;
             try
             {
                 if (_isRefreshing)
@@ -421,7 +426,7 @@ namespace CityGSR
                 DateTime startDate = selectedDate.Date;
                 DateTime endDate = (selectedDate + TimeSpan.FromDays(1)).Date;
 
-                SQLiteConnection connection = City.Server.LogManager.OpenHistoryConnection(selectedDate);
+                connection = City.Server.LogManager.OpenHistoryConnection(selectedDate);
                 
                 // 生成SQL WHERE子句
                 string where = string.Format("请求时间>={0} AND 请求时间<{1}", startDate.Ticks, endDate.Ticks);
@@ -571,6 +576,12 @@ namespace CityGSR
                     }));
 
                 _isRefreshing = false;
+            }
+            finally
+            {
+                // 未交给列表使用的连接 (查询失败或窗口已关闭) 在此关闭
+                if (connection != null && connection != _connectionForVirtualList)
+                    connection.Dispose();
             }
         }
 
@@ -745,7 +756,8 @@ namespace CityGSR
                 int indexSelected = listViewLog.SelectedIndices[0];
                 List<int> logIds = (List<int>)listViewLog.Tag;
 
-                SQLiteConnection connection = City.Server.LogManager.OpenDbConnection(null);
+                // 与列表相同的 (可能是历史日志的) 数据库连接
+                SQLiteConnection connection = _connectionForVirtualList;
                 using (SQLiteCommand command = connection.CreateCommand())
                 {
                     command.CommandText = @"SELECT MAIN.请求文本, MAIN.异常信息 " +
@@ -785,8 +797,9 @@ namespace CityGSR
                     }
                 }
             }
-            catch
+            catch (Exception ex)
             {
+                MessageBox.Show(this, ex.Message, "日志查询失败");
             }
         }
 

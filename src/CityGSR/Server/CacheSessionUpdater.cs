@@ -80,8 +80,8 @@ namespace City.Server
 
                     try
                     {
-                        entry.LastUpdate = now;
-                        session._processor.UpdateCache(entry);
+                        if (session._processor.UpdateCache(entry))
+                            entry.LastUpdate = now;
                     }
                     catch (Exception ex)
                     {

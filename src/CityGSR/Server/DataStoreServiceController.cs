@@ -62,7 +62,7 @@ namespace City.Server
                     if (service.Status != ServiceControllerStatus.Running)
                     {
                         service.Start();
-                        service.WaitForStatus(ServiceControllerStatus.Running);
+                        service.WaitForStatus(ServiceControllerStatus.Running, System.TimeSpan.FromSeconds(30));
                     }
                 }
             }
@@ -74,7 +74,7 @@ namespace City.Server
 
                     service.Start();
                     Thread.Sleep(1000);
-                    service.WaitForStatus(ServiceControllerStatus.Running);
+                    service.WaitForStatus(ServiceControllerStatus.Running, System.TimeSpan.FromSeconds(30));
                 }
             }
         }

@@ -201,8 +201,9 @@ namespace City.Server
                 // 探测监视进程存活
                 TraceWatcherManager.TestAlive();
 
-                if (!_pendingExit && _timerTestAlive != null)
-                    _timerTestAlive.Change(5000, Timeout.Infinite);
+                lock (this)
+                    if (!_pendingExit && _timerTestAlive != null)
+                        _timerTestAlive.Change(5000, Timeout.Infinite);
             });
 
             _timerTestAlive.Change(5000, Timeout.Infinite);
@@ -210,12 +211,13 @@ namespace City.Server
 
         public void StopTestAlive()
         {
-            if (_timerTestAlive != null)
-            {
-                _timerTestAlive.Change(Timeout.Infinite, Timeout.Infinite);
-                _timerTestAlive.Dispose();
-                _timerTestAlive = null;
-            }
+            lock (this)
+                if (_timerTestAlive != null)
+                {
+                    _timerTestAlive.Change(Timeout.Infinite, Timeout.Infinite);
+                    _timerTestAlive.Dispose();
+                    _timerTestAlive = null;
+                }
         }
 
         #endregion
@@ -276,16 +278,18 @@ namespace City.Server
 
                 if (sessions.Count < 1)
                 {
-                    if (!_pendingExit && _timerRestart != null)
-                        _timerRestart.Change(10 * 1000, Timeout.Infinite);   // 稍后重试
+                    lock (this)
+                        if (!_pendingExit && _timerRestart != null)
+                            _timerRestart.Change(10 * 1000, Timeout.Infinite);   // 稍后重试
                     return;
                 }
 
                 // 重启会话
                 RestartSessions(sessions.ToArray(), millisecondsWaitForExit: 30 * 1000, millisecondsWaitForStart: -1);
 
-                if (!_pendingExit && _timerRestart != null)
-                    _timerRestart.Change(30 * 1000, Timeout.Infinite);
+                lock (this)
+                    if (!_pendingExit && _timerRestart != null)
+                        _timerRestart.Change(30 * 1000, Timeout.Infinite);
             });
 
             if (!_pendingExit && _timerRestart != null)
@@ -294,12 +298,13 @@ namespace City.Server
 
         public void StopAutoRestart()
         {
-            if (_timerRestart != null)
-            {
-                _timerRestart.Change(Timeout.Infinite, Timeout.Infinite);
-                _timerRestart.Dispose();
-                _timerRestart = null;
-            }
+            lock (this)
+                if (_timerRestart != null)
+                {
+                    _timerRestart.Change(Timeout.Infinite, Timeout.Infinite);
+                    _timerRestart.Dispose();
+                    _timerRestart = null;
+                }
         }
         #endregion
 
@@ -387,7 +392,7 @@ namespace City.Server
             lock (_config)
                 foreach (var c in _config.DomainConfigs)
                 {
-                    if (groupName == null || string.Compare(c.Group, groupName) == 0)
+                    if (groupName == null || string.Compare(c.Group, groupName, true) == 0)
                     {
                         if (!c.Disabled && c.EnableCache)
                             list.Add(new MapCacheEntry(

@@ -73,9 +73,17 @@ namespace City.Server
             }
 
             // 继续接受后续网络请求
-            if (_listener != null)
+            var listener = _listener;
+            if (listener != null)
             {
-                _listener.BeginAcceptSocket(OnRequest, _listener);
+                try
+                {
+                    listener.BeginAcceptSocket(OnRequest, listener);
+                }
+                catch (InvalidOperationException)
+                {
+                    // 侦听器已在另一线程中停止
+                }
             }
 
             // 已接受请求
@@ -117,6 +125,9 @@ namespace City.Server
             // 物理链路断开
             catch (SocketException ex)
             {
+                // 断开客户端连接
+                socket.Close();
+
                 MapServerHost.Tracer.Warn(string.Format("{0:D4}> {1}", requestState.Id, ex.Message));
                 MapServerHost.Tracer.Debug(string.Format("{0:D4}> {1}", requestState.Id, ex.StackTrace));
             }

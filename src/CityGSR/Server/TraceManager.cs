@@ -87,10 +87,17 @@ namespace City.Server
             if (qu == null)
                 return;
 
-            if (qu.IsAddingCompleted)
-                return;
+            try
+            {
+                if (qu.IsAddingCompleted)
+                    return;
 
-            qu.Add(item);
+                qu.Add(item);
+            }
+            catch (System.InvalidOperationException)
+            {
+                // Stop 已在另一线程中结束 (或释放) 队列
+            }
         }
 
         public static void WriteLogFile(TraceItem item)
